@@ -15,9 +15,9 @@ newcase() {
     dir=$base/$1 log=$base/$1/run/'\USBSecureControl.log'
     mkdir -p "$dir/run" "$dir/tmp" "$dir/registry"
     if [ -n "$2" ]; then
-        mkdir -p "$dir/registry/LocalMachine/system/currentcontrolset/services/usbsecure"
-        echo "<values><value name=\"Start\" type=\"int\">$2</value></values>" \
-            > "$dir/registry/LocalMachine/system/currentcontrolset/services/usbsecure/values.xml"
+        key=$dir/registry/LocalMachine/system/currentcontrolset/services/usbsecure
+        mkdir -p "$key"
+        echo "<values><value name=\"Start\" type=\"int\">$2</value></values>" > "$key/values.xml"
     fi
 }
 
