@@ -69,6 +69,7 @@ namespace USBSecureControl {
                     // and the check is skipped, so the loop keeps running.
                     Keyvalue = Keyvalue.OpenSubKey(@"SYSTEM\CurrentControlSet\services\USBSecure");
                     Object USBSecureServiceStart = Keyvalue.GetValue("Start");
+                    Keyvalue.Close();
 
                     // A Start value of 2 means automatic start; any other value ends the watchdog.
                     if (USBSecureServiceStart.ToString() != "2")
