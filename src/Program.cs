@@ -16,14 +16,14 @@ namespace USBSecureControl {
 
             try
             {
-                Process[] max = Process.GetProcessesByName("USBSecureControl");
+                Process[] instances = Process.GetProcessesByName("USBSecureControl");
                 // GetProcessesByName includes this process, so a count above 1 means another
                 // instance is already running; only that extra copy exits.
-                if (max.Count() > 1)
+                if (instances.Count() > 1)
                 {
                     Environment.Exit(0);
                 }
-                Console.WriteLine(max.Count().ToString());
+                Console.WriteLine(instances.Count().ToString());
             }
             catch (Exception ex1)
             {
