@@ -96,8 +96,7 @@ namespace USBSecureControl {
                         startnetstartcall.UseShellExecute = false;
                         startnetstartcall.FileName = "net.exe";
                         startnetstartcall.WindowStyle = ProcessWindowStyle.Normal;
-                        string argument = "start USBSecure";
-                        startnetstartcall.Arguments = argument;
+                        startnetstartcall.Arguments = "start USBSecure";
                         // The handle is closed right after starting, so the loop does not wait for
                         // net.exe to finish.
                         startnetstart.Start();
